@@ -18,7 +18,7 @@ namespace GalleRex.Tests
         public readonly string Id = "GxTest" + Guid.NewGuid().ToString("N").Substring(0, 10);
         public readonly string Dir;
         private readonly List<string> _keys = new List<string>();
-        private readonly List<string> _runValues = new List<string>();
+        private readonly List<KeyValuePair<string, string>> _runValues = new List<KeyValuePair<string, string>>();   // 하이브, 값 이름
 
         public Kit()
         {
@@ -52,7 +52,7 @@ namespace GalleRex.Tests
             using (var baseKey = Scanner.OpenBase(hive + "\\" + Run, out sub))
             using (var k = baseKey.CreateSubKey(sub))
                 k.SetValue(name, command);
-            _runValues.Add(hive + "\\" + name);
+            _runValues.Add(new KeyValuePair<string, string>(hive, name));
         }
 
         public static bool RunValueExists(string hive, string name)
@@ -94,11 +94,10 @@ namespace GalleRex.Tests
             foreach (var k in _keys) Cleaner.DeleteRegistryKey(k, out err);
             foreach (var v in _runValues)
             {
-                var hive = v.Substring(0, 4);
                 string sub;
-                using (var baseKey = Scanner.OpenBase(hive + "\\" + Run, out sub))
+                using (var baseKey = Scanner.OpenBase(v.Key + "\\" + Run, out sub))
                 using (var k = baseKey.OpenSubKey(sub, true))
-                    k?.DeleteValue(v.Substring(5), false);
+                    k?.DeleteValue(v.Value, false);
             }
             Environment.SetEnvironmentVariable(Id, null);
             if (Directory.Exists(Dir))
