@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -62,7 +63,7 @@ namespace GalleRex
                     return null;
                 }
             }
-            catch (InvalidOperationException) { return null; }   // 서비스가 없으면 이미 없는 것
+            catch (InvalidOperationException ex) when ((ex.InnerException as Win32Exception)?.NativeErrorCode == 1060) { return null; }   // 서비스가 없으면 이미 없는 것
             catch (Exception ex) { return ex.Message; }
         }
 
@@ -79,7 +80,8 @@ namespace GalleRex
                     if (DryRun) { Log.Add("[시험] 끌 예정: " + what); continue; }
                     try
                     {
-                        RunHidden("taskkill.exe", "/f /t /pid " + p.Pid, 30);
+                        var code = RunHidden("taskkill.exe", "/f /t /pid " + p.Pid, 30);
+                        if (code != 0) throw new Exception(code == null ? "시간 초과" : "종료 코드 " + code);
                         Log.Add("끔: " + what);
                     }
                     catch (Exception ex) { Log.Add("끄기 실패: " + p.Name + " — " + ex.Message); }
@@ -366,7 +368,8 @@ namespace GalleRex
             {
                 try
                 {
-                    RunHidden("taskkill.exe", "/f /t /pid " + p.Pid, 30);
+                    var code = RunHidden("taskkill.exe", "/f /t /pid " + p.Pid, 30);
+                    if (code != 0) throw new Exception(code == null ? "시간 초과" : "종료 코드 " + code);
                     Log.Add("폴더 안 프로그램 끔: " + p.Name + " — " + p.Path);
                 }
                 catch (Exception ex) { Log.Add("폴더 안 프로그램 끄기 실패: " + p.Name + " — " + ex.Message); }

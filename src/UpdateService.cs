@@ -175,7 +175,16 @@ namespace GalleRex
                 psi.Arguments = UpdatedArg;
                 psi.UseShellExecute = true;
                 psi.WorkingDirectory = dir;
-                Process.Start(psi);
+                try
+                {
+                    Process.Start(psi);
+                }
+                catch
+                {
+                    // 새 프로그램을 띄우지 못했으면 원래 파일로 되돌립니다. 되돌리기에 실패해도 원래 오류를 그대로 알립니다.
+                    try { File.Replace(oldFile, exe, null); } catch { }
+                    throw;
+                }
 
                 Mouse.OverrideCursor = null;
                 Application.Current.Shutdown();
