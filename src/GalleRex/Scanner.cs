@@ -126,9 +126,9 @@ namespace GalleRex
             r.Processes = Live.FindProcesses(cfg, r.Folders);
             foreach (var grp in r.Processes.GroupBy(x => x.Name, StringComparer.OrdinalIgnoreCase))
             {
-                var sample = grp.FirstOrDefault(x => x.InFolder) ?? grp.First();
+                var sample = grp.FirstOrDefault(x => x.InFolder);
                 r.RunningProcesses.Add(grp.Key + "  (" + grp.Count() + "개)" +
-                    (grp.Any(x => x.InFolder) ? "\n" + sample.Path : ""));
+                    (sample != null ? "\n" + sample.Path : ""));
             }
         }
 
