@@ -35,7 +35,7 @@ namespace GalleRex
 
         // 공백이 아닌 두 글자 사이마다 단어 연결 문자(U+2060)를 넣어
         // 단어 중간에서 줄이 바뀌지 않게 한다.
-        private const char Hexagram = '\u2060';
+        private const char WordJoiner = '\u2060';
         public static string KeepWords(string s)
         {
             if (string.IsNullOrEmpty(s)) return s;
@@ -44,7 +44,7 @@ namespace GalleRex
             {
                 sb.Append(s[i]);
                 if (i < s.Length - 1 && !char.IsWhiteSpace(s[i]) && !char.IsWhiteSpace(s[i + 1]))
-                    sb.Append(Hexagram);
+                    sb.Append(WordJoiner);
             }
             return sb.ToString();
         }
