@@ -8,7 +8,7 @@ namespace GalleRex
 
         protected override void OnStartup(StartupEventArgs e)
         {
-            JustUpdated = System.Array.IndexOf(e.Args, "--updated") >= 0;
+            JustUpdated = System.Array.IndexOf(e.Args, UpdateService.UpdatedArg) >= 0;
             DispatcherUnhandledException += OnUnhandled;
             base.OnStartup(e);
         }

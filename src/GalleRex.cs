@@ -66,14 +66,14 @@ namespace GalleRex
                 if (err != null)
                 {
                     MessageBox.Show("설정 파일을 만들지 못했습니다.\n" + err +
-                        "\n\n프로그램이 쓰기 금지된 곳(읽기 전용 USB 등)에 있는지 확인해 주세요.", "한글 완전 삭제",
+                        "\n\n프로그램이 쓰기 금지된 곳(읽기 전용 USB 등)에 있는지 확인해 주세요.", AppInfo.Title,
                         MessageBoxButton.OK, MessageBoxImage.Warning);
                     return;
                 }
                 mk.Content = "설정 파일 있음 (사용 중)";
                 mk.IsEnabled = false;
                 MessageBox.Show("만들었습니다.\n" + Settings.FilePath +
-                    "\n\n고친 내용은 프로그램을 다시 열면 적용됩니다.", "한글 완전 삭제", MessageBoxButton.OK, MessageBoxImage.Information);
+                    "\n\n고친 내용은 프로그램을 다시 열면 적용됩니다.", AppInfo.Title, MessageBoxButton.OK, MessageBoxImage.Information);
             };
             Body.Children.Add(mk);
 
@@ -84,8 +84,8 @@ namespace GalleRex
             Warn("※ 프로그램 삭제가 실패해도 남은 폴더 정리는 계속 진행합니다.");
 
             Section("저작권");
-            Para("© 2026 torlenix. All rights reserved.");
-            Para("무료로 사용할 수 있습니다. 저작권자의 허락 없이 수정 · 재배포 · 판매할 수 없습니다.");
+            Para(AppInfo.CopyrightLine);
+            Para(AppInfo.CopyrightNote);
 
             Body.Children.Add(HomepageRow());
 

@@ -71,7 +71,7 @@ namespace GalleRex
             _cfg = Settings.Load(out sLoadError);
             if (sLoadError != null)
             {
-                MessageBox.Show(sLoadError, "한글 완전 삭제", MessageBoxButton.OK, MessageBoxImage.Warning);
+                MessageBox.Show(sLoadError, AppInfo.Title, MessageBoxButton.OK, MessageBoxImage.Warning);
             }
 
             Loaded += OnLoaded;
@@ -347,7 +347,7 @@ namespace GalleRex
             if (error != null)
             {
                 SetStatus("작업 중 오류가 났습니다: " + error.Message, "StErr");
-                MessageBox.Show("작업 중 오류가 났습니다.\n\n" + error.Message, "한글 완전 삭제",
+                MessageBox.Show("작업 중 오류가 났습니다.\n\n" + error.Message, AppInfo.Title,
                                 MessageBoxButton.OK, MessageBoxImage.Error);
             }
 
@@ -391,7 +391,7 @@ namespace GalleRex
 
             MessageBoxResult r = MessageBox.Show(
                 "지우는 중입니다.\n지금 닫으면 진행 중인 삭제가 중간에 멈춰서 한컴오피스가 반쯤 지워진 상태로 남을 수 있습니다.\n\n그래도 닫을까요?",
-                "한글 완전 삭제", MessageBoxButton.YesNo, MessageBoxImage.Warning, MessageBoxResult.No);
+                AppInfo.Title, MessageBoxButton.YesNo, MessageBoxImage.Warning, MessageBoxResult.No);
 
             if (r != MessageBoxResult.Yes)
             {
