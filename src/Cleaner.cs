@@ -207,9 +207,8 @@ namespace GalleRex
                 }
                 else
                 {
-                    var err = "";
-                    var done = DeleteRegistryKey(e.RegistryPath, out err);
-                    r.Ok = done >= 0;
+                    string err;
+                    r.Ok = DeleteRegistryKey(e.RegistryPath, out err) >= 0;
                     r.Outcome = r.Ok ? "삭제 파일이 없는 깨진 항목이라 목록에서만 지웠습니다."
                                      : "목록에서 지우지 못했습니다: " + err;
                     Log.Add((r.Ok ? "깨진 항목 등록 정보 지움: " : "깨진 항목 등록 정보 지우기 실패: ")
@@ -219,8 +218,7 @@ namespace GalleRex
             }
 
             string exe, args;
-            var ok = BuildCommand(e, out exe, out args);
-            if (!ok)
+            if (!BuildCommand(e, out exe, out args))
             {
                 r.Ok = false; r.Outcome = "삭제 명령이 등록되어 있지 않아 건너뛰었습니다.";
                 Log.Add("건너뜀: " + e.DisplayName + " — 삭제 명령 없음");
@@ -560,7 +558,6 @@ namespace GalleRex
                 }
                 else
                 {
-                    string _;
                     SplitCommand(cmd, out _, out args);
                     args = Regex.Replace(args ?? "", @"(?i)(^|\s)/i", "$1/x") + " /qn /norestart";
                 }

@@ -1,5 +1,3 @@
-using System.IO;
-using System.ServiceProcess;
 using Microsoft.Win32;
 
 namespace GalleRex

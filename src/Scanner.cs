@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
-using System.ServiceProcess;
 using System.Text.RegularExpressions;
 using Microsoft.Win32;
 
@@ -249,8 +247,8 @@ namespace GalleRex
                             var lnkName = Path.GetFileNameWithoutExtension(lnk);
                             if (cfg.ShortcutNameMustContain.Count > 0 &&
                                 !cfg.ShortcutNameMustContain.Any(w => Has(lnkName, w))) continue;
-                            object sc = shell.CreateShortcut(lnk);
-                            string target = ((dynamic)sc).TargetPath as string;
+                            dynamic sc = shell.CreateShortcut(lnk);
+                            string target = sc.TargetPath as string;
                             if (string.IsNullOrEmpty(target)) continue;
                             if (targetNames.Contains(Path.GetFileName(target)) ||
                                 cfg.ShortcutFolders.Any(w => Has(target, w))) r.Shortcuts.Add(lnk);
