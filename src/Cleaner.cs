@@ -80,8 +80,7 @@ namespace GalleRex
                     if (DryRun) { Log.Add("[시험] 끌 예정: " + what); continue; }
                     try
                     {
-                        var code = RunHidden("taskkill.exe", "/f /t /pid " + p.Pid, 30);
-                        if (code != 0) throw new Exception(code == null ? "시간 초과" : "종료 코드 " + code);
+                        TaskKill(p.Pid);
                         Log.Add("끔: " + what);
                     }
                     catch (Exception ex) { Log.Add("끄기 실패: " + p.Name + " — " + ex.Message); }
@@ -366,8 +365,7 @@ namespace GalleRex
             {
                 try
                 {
-                    var code = RunHidden("taskkill.exe", "/f /t /pid " + p.Pid, 30);
-                    if (code != 0) throw new Exception(code == null ? "시간 초과" : "종료 코드 " + code);
+                    TaskKill(p.Pid);
                     Log.Add("폴더 안 프로그램 끔: " + p.Name + " — " + p.Path);
                 }
                 catch (Exception ex) { Log.Add("폴더 안 프로그램 끄기 실패: " + p.Name + " — " + ex.Message); }
@@ -631,6 +629,13 @@ namespace GalleRex
                 try { pressed.AddRange(AutoConfirm.Press(p.Id)); } catch { }
                 return p.ExitCode;
             }
+        }
+
+        /// <summary>taskkill로 프로세스(와 자식)를 끈다. 실패하거나 시간을 넘기면 예외</summary>
+        private static void TaskKill(int pid)
+        {
+            var code = RunHidden("taskkill.exe", "/f /t /pid " + pid, 30);
+            if (code != 0) throw new Exception(code == null ? "시간 초과" : "종료 코드 " + code);
         }
 
         /// <summary>창 없이 실행하고 끝나길 기다린다</summary>
